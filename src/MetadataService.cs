@@ -34,6 +34,14 @@ namespace IxmeZo.Mseries.MetadataSrv
 		/// </summary>
 		private System.ComponentModel.IContainer components = null;
 
+		/// <summary>
+		/// The main entry point for the process.
+		/// </summary>
+		static void Main()
+		{
+			System.ServiceProcess.ServiceBase.Run(new MetadataService());
+		}
+
 		public MetadataService()
 		{
             CanShutdown = true;
