@@ -1,5 +1,3 @@
-using System;
-
 namespace IxmeZo.Mseries.MetadataSrv
 {
 	/// <summary>
