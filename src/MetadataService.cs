@@ -78,8 +78,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                 props["port"] = iRemotingPort;
 
                 BinaryServerFormatterSinkProvider formatterProvider = new BinaryServerFormatterSinkProvider();
-                // Enable deserialization of ALL classes
-                formatterProvider.TypeFilterLevel = TypeFilterLevel.Full;
+                // Deserialize only the types that basic remoting calls need
+                formatterProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
                 BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
 

@@ -48,6 +48,9 @@ namespace IxmeZo.Mseries.MetadataSrv.Tests
 					for (int i = 0; i < 100 && !Answers(50000); i++)
 						Thread.Sleep(100);
 					Assert.Equal(typeof(MetadataServer).FullName, Ask(50000));
+					// the channel deserializes no delegate a client sends
+					MetadataServer server = (MetadataServer)Activator.GetObject(typeof(MetadataServer), "tcp://localhost:50000/IMetadataSrvAdmin");
+					Assert.Throws<System.Security.SecurityException>(() => server.Disposed += delegate { });
 
 					Process.Start("kill", process.Id.ToString()).WaitForExit();
 					Assert.True(process.WaitForExit(10000));
