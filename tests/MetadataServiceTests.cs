@@ -24,9 +24,14 @@ namespace IxmeZo.Mseries.MetadataSrv.Tests
 			public void Command(int command) { OnCustomCommand(command); }
 		}
 
+		static MetadataServer Connect(int port)
+		{
+			return (MetadataServer)Activator.GetObject(typeof(MetadataServer), "tcp://localhost:" + port + "/IMetadataSrvAdmin");
+		}
+
 		static string Ask(int port)
 		{
-			return Activator.GetObject(typeof(MetadataServer), "tcp://localhost:" + port + "/IMetadataSrvAdmin").ToString();
+			return Connect(port).ToString();
 		}
 
 		static bool Answers(int port)
@@ -49,8 +54,7 @@ namespace IxmeZo.Mseries.MetadataSrv.Tests
 						Thread.Sleep(100);
 					Assert.Equal(typeof(MetadataServer).FullName, Ask(50000));
 					// the channel deserializes no delegate a client sends
-					MetadataServer server = (MetadataServer)Activator.GetObject(typeof(MetadataServer), "tcp://localhost:50000/IMetadataSrvAdmin");
-					Assert.Throws<System.Security.SecurityException>(() => server.Disposed += delegate { });
+					Assert.Throws<System.Security.SecurityException>(() => Connect(50000).Disposed += delegate { });
 
 					Process.Start("kill", process.Id.ToString()).WaitForExit();
 					Assert.True(process.WaitForExit(10000));
